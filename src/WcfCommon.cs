@@ -60,7 +60,10 @@ namespace WcfLib
 			binding.SendTimeout = TimeSpan.FromMilliseconds(sendTimeout != 0 ? sendTimeout : SendTimeout);
 			binding.ReceiveTimeout = TimeSpan.MaxValue; // This will stall waiting for a message
 			if (reliableAndOrdered)
-				binding.ReliableSession = new OptionalReliableSession {Enabled = true, Ordered = true};
+			{
+				binding.ReliableSession.Enabled = true;
+				binding.ReliableSession.Ordered = true;
+			}
 			return binding;
 		}
 

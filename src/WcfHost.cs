@@ -98,7 +98,7 @@ namespace WcfLib
 
 			// Add metadata endpoint
 			Binding mexBinding = MetadataExchangeBindings.CreateMexTcpBinding();
-			result.AddServiceEndpoint(typeof(IMetadataExchange), mexBinding, new Uri(WcfCommon.FormUri(address, port, typeof(TSecondaryInterface)) + "/mex"));
+			result.AddServiceEndpoint(typeof(IMetadataExchange), binding, new Uri(WcfCommon.FormUri(address, port, typeof(TSecondaryInterface)) + "/mex"));
 
 			try
 			{
