@@ -39,7 +39,7 @@ namespace WcfLib
 
 			// Unfortunately we're left sending base64-encoded content in faults. It shouldn't make the network traffic
 			// unreadable though, since the body is still plain text.
-			var faultException = new FaultException(faultStr);
+			var faultException = new FaultException(new FaultReason(faultStr), new FaultCode("Receiver"));
 			MessageFault messageFault = faultException.CreateMessageFault();
 			
 			// Create message
