@@ -32,6 +32,14 @@ namespace WcfLib.Tests
 	{
 	}
 
+	[Serializable]
+	public class NotAnException
+	{
+		public static bool Built;
+		[System.Runtime.Serialization.OnDeserialized]
+		private void done(System.Runtime.Serialization.StreamingContext context) => Built = true;
+	}
+
 	public interface IProgress
 	{
 		[OperationContract(IsOneWay = true)] void Report(int step);

@@ -2,8 +2,11 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.Serialization;
 using System.ServiceModel;
+using System.ServiceModel.Description;
 using Solrovia.Diagnostics;
+using Solrovia.Serialization;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -64,6 +67,19 @@ namespace WcfLib.Tests
 				Assert.Equal("bad id", ex.Message);
 				Assert.Equal(3, client.ServerProxy.Add(1, 2));
 			}
+
+			// A peer's fault that holds no exception is refused before any object is built
+			var peer = new ServiceHost(typeof(Calc));
+			peer.AddServiceEndpoint(typeof(ICalc), WcfCommon.CreateStandardBinding(false, 0), WcfCommon.FormUri(Local, 18603, typeof(ICalc)));
+			peer.Description.Behaviors.Find<ServiceDebugBehavior>().IncludeExceptionDetailInFaults = true;
+			peer.Open();
+			using (var client = new WcfClient<ICalc>(Local, 18603))
+			{
+				string other = Convert.ToBase64String(SerializationUtil.SerializeToByteArrayUsingBinaryFormatter(new NotAnException()));
+				Assert.Throws<SerializationException>(() => client.ServerProxy.Fail(other));
+				Assert.False(NotAnException.Built);
+			}
+			peer.Abort();
 		}
 
 		[Fact]

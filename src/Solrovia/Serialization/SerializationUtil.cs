@@ -1,4 +1,6 @@
+using System;
 using System.IO;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 
 namespace Solrovia.Serialization
@@ -18,7 +20,19 @@ namespace Solrovia.Serialization
 		{
 			using (var stream = new MemoryStream(bytes))
 			{
-				return (T)new BinaryFormatter().Deserialize(stream);
+				return (T)new BinaryFormatter { Binder = new TypeBinder<T>() }.Deserialize(stream);
+			}
+		}
+
+		// Binds only types assignable to T, and the dictionary that holds an exception's Data
+		private class TypeBinder<T> : SerializationBinder
+		{
+			public override Type BindToType(string assemblyName, string typeName)
+			{
+				Type type = Type.GetType(typeName + ", " + assemblyName);
+				if (type != null && (typeof(T).IsAssignableFrom(type) || type.FullName.StartsWith("System.Collections.ListDictionaryInternal")))
+					return type;
+				throw new SerializationException("Type not allowed: " + typeName);
 			}
 		}
 	}
