@@ -70,7 +70,7 @@ namespace WcfLib
 
 		public static string NormaliseConfigAddress(string address, bool allowAnyIP)
 		{
-			address = address.Trim();
+			address = (address ?? string.Empty).Trim();
 
 			// If IP address, don't do anything. This check needs to be first, because IP address may also appear
 			// to be a name.

@@ -34,7 +34,7 @@ namespace WcfLib
 			if (!(error is TargetInvocationException) || error.InnerException == null)
 				log.Warn("Unexpected exception type", error);
 
-			byte[] bytes = SerializationUtil.SerializeToByteArrayUsingBinaryFormatter(error.InnerException);
+			byte[] bytes = SerializationUtil.SerializeToByteArrayUsingBinaryFormatter(error is TargetInvocationException && error.InnerException != null ? error.InnerException : error);
 			string faultStr = Convert.ToBase64String(bytes);
 
 			// Unfortunately we're left sending base64-encoded content in faults. It shouldn't make the network traffic
