@@ -107,6 +107,7 @@ namespace WcfLib
 			catch (Exception ex)
 			{
 				log.Error(EventId.WcfServerOpeningFailed, "Error opening WCF host", ex);
+				result.Abort();
 				throw;
 			}
 
@@ -152,7 +153,7 @@ namespace WcfLib
 			if (!disposing)
 				return;
 			log.InfoFormat("Stopping WCF server on {0}", WcfCommon.FormUri(address, port, typeof(TDirectInterface)));
-			if (IsActive)
+			if (serviceHost != null)
 				serviceHost.Abort();
 			WcfCommon.UnregisterLocalHost<TDirectInterface>(address, port);         
 		}
