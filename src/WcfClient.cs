@@ -43,6 +43,12 @@ namespace WcfLib
         protected bool IsBeingRestored { get; set; }
 
         /// <summary>
+        /// Gets or sets the channel factory of the WCF channel.
+        /// </summary>
+        /// <value>The channel factory.</value>
+        protected ChannelFactory<TDirectInterface> WcfChannelFactory { get; set; }
+
+        /// <summary>
         /// Initializes a new instance of the <see cref="WcfClient&lt;TDirectInterface&gt;"/> class.
         /// </summary>
         /// <param name="hostName">Name of the host.</param>
@@ -152,19 +158,28 @@ namespace WcfLib
             }
 
 
-            WcfChannelState channelState = this.GetChannelState();
-            if (channelState == WcfChannelState.Ok)
+            try
             {
-                // no problems, just leave it...
-                return true;
-            }
+                this.ServerProxyLock.EnterWriteLock();
 
-            if (channelState == WcfChannelState.WcfFaulted)
+                WcfChannelState channelState = this.GetChannelState();
+                if (channelState == WcfChannelState.Ok)
+                {
+                    // no problems, just leave it...
+                    return true;
+                }
+
+                if (channelState == WcfChannelState.WcfFaulted)
+                {
+                    this.OnChannelFaulty();
+                }
+
+                return this.restoreChannel(channelState);
+            }
+            finally
             {
-                this.OnChannelFaulty();
+                this.ServerProxyLock.ExitWriteLock();
             }
-
-            return this.restoreChannel(channelState);
         }
 
         /// <summary>
@@ -176,8 +191,9 @@ namespace WcfLib
         protected virtual void CreateServerProxy(Binding binding, EndpointAddress endPoint)
         {
             log.InfoFormat("Starting WCF client for {0}", WcfCommon.FormUri(this.HostName, this.ServerPort, typeof(TDirectInterface)));
-            ChannelFactory<TDirectInterface> channelFactory = this.CreateChannelFactory(binding, endPoint);
-            this.CreateServerProxy(channelFactory, this.ChannelSetter, proxy => this.ServerProxyInstance = proxy);
+            this.WcfChannelFactory?.Abort();
+            this.WcfChannelFactory = this.CreateChannelFactory(binding, endPoint);
+            this.CreateServerProxy(this.WcfChannelFactory, this.ChannelSetter, proxy => this.ServerProxyInstance = proxy);
         }
 
         /// <summary>
@@ -397,6 +413,7 @@ namespace WcfLib
             if (disposing)
             {
                 this.TerminateChannel(c => c.Abort());
+                this.WcfChannelFactory?.Abort();
             }
         }
 
