@@ -27,10 +27,12 @@ namespace Solrovia.Serialization
 		// Binds only types assignable to T, and the dictionary that holds an exception's Data
 		private class TypeBinder<T> : SerializationBinder
 		{
+			private static readonly Type dataType = new Exception().Data.GetType();
+
 			public override Type BindToType(string assemblyName, string typeName)
 			{
 				Type type = Type.GetType(typeName + ", " + assemblyName);
-				if (type != null && (typeof(T).IsAssignableFrom(type) || type.FullName.StartsWith("System.Collections.ListDictionaryInternal")))
+				if (type != null && (typeof(T).IsAssignableFrom(type) || type == dataType || type.DeclaringType == dataType))
 					return type;
 				throw new SerializationException("Type not allowed: " + typeName);
 			}
