@@ -91,8 +91,8 @@ namespace WcfLib
                 lock (sync)
                 {
 					bool? isOneway = null;
-                    bool balue; 
-                    if (!MethodProperties.TryGetValue(clientExtraData.MethodInfo, out balue))
+                    bool cachedIsOneway; 
+                    if (!MethodProperties.TryGetValue(clientExtraData.MethodInfo, out cachedIsOneway))
                     {
 						var attrs = clientExtraData.MethodInfo.GetCustomAttributes<OperationContractAttribute>();
 						if (attrs == null || !attrs.Any())
@@ -101,11 +101,11 @@ namespace WcfLib
 						}
 						else
 						{
-							MethodProperties[clientExtraData.MethodInfo] = balue = attrs.First().IsOneWay;
-                            isOneway = balue;
+							MethodProperties[clientExtraData.MethodInfo] = cachedIsOneway = attrs.First().IsOneWay;
+                            isOneway = cachedIsOneway;
 						}
                     }
-                    else { isOneway = balue; }
+                    else { isOneway = cachedIsOneway; }
 					if (isOneway.HasValue)
 					{
 						var key = new Tuple<string, int>(clientExtraData.Host, clientExtraData.Port);
