@@ -423,8 +423,8 @@ namespace WcfLib
         /// <typeparam name="TInterface">The type of the interface.</typeparam>
         /// <param name="channelFactory">The channel factory.</param>
         /// <param name="channelSetter">The channel setter.</param>
-        /// <param name="proxiSetter">The proxi setter.</param>
-        protected void CreateServerProxy<TInterface>(ChannelFactory<TInterface> channelFactory, Action<TInterface> channelSetter, Action<TInterface> proxiSetter)
+        /// <param name="proxySetter">The proxy setter.</param>
+        protected void CreateServerProxy<TInterface>(ChannelFactory<TInterface> channelFactory, Action<TInterface> channelSetter, Action<TInterface> proxySetter)
             where TInterface : class
         {
             // create the basic dynamic proxy interface to call methods on server..
@@ -445,7 +445,7 @@ namespace WcfLib
             channelSetter(serverInterface);
 
             // store it as our TInterface proxy to be used when calling methods on serverInterface 
-            proxiSetter(proxy);
+            proxySetter(proxy);
         }
 
         /// <summary>
