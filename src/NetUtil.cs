@@ -38,9 +38,7 @@ namespace WcfLib
         [SuppressMessage("Microsoft.Design", "CA1024:UsePropertiesWhereAppropriate", Justification = "Does expensive operations (DNS lookup).")]
         public static IPAddress GetFirstLocalIPAddress()
         {
-            IPAddress ipAddress = IPAddress.None;
-            ipAddress = GetIPAddressForClient(Dns.GetHostName(), false);
-            return ipAddress;
+            return GetIPAddressForClient(Dns.GetHostName(), false);
         }
 
         /// <summary>
