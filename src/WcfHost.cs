@@ -52,7 +52,7 @@ namespace WcfLib
 		// T has to be independent from <T> passed to the ctor for the following reasons:
 		// When you request a callback in the client callback from the server via an object that the server
 		// passed to you, you get a T which the client does not have. The channel interception on the client
-		// only knows about the interface type registered with the BCF host - which, is T here. So what
+		// only knows about the interface type registered with the WCF host - which, is T here. So what
 		// the channel interceptor returns has to match that.
 		public static ServiceHost InitHost<TSecondaryInterface>(string address, int port, TSecondaryInterface implementor, bool reliableAndOrdered)
 			where TSecondaryInterface : class
