@@ -31,10 +31,11 @@ namespace WcfLib
 				return;
 			
 			// So that we know there is some trouble on the server
-			if (!(error is TargetInvocationException) || error.InnerException == null)
+			bool wrapped = error is TargetInvocationException && error.InnerException != null;
+			if (!wrapped)
 				log.Warn("Unexpected exception type", error);
 
-			byte[] bytes = SerializationUtil.SerializeToByteArrayUsingBinaryFormatter(error is TargetInvocationException && error.InnerException != null ? error.InnerException : error);
+			byte[] bytes = SerializationUtil.SerializeToByteArrayUsingBinaryFormatter(wrapped ? error.InnerException : error);
 			string faultStr = Convert.ToBase64String(bytes);
 
 			// Unfortunately we're left sending base64-encoded content in faults. It shouldn't make the network traffic
